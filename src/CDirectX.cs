@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using DVDPlayerNET;
-using Logger;
 using NDxsPlay;
 using NQtControl;
 

@@ -1,0 +1,33 @@
+using System;
+
+namespace NDirectX
+{
+	public partial class CDirectX
+	{
+		/// <summary>
+		/// Opens the clip of anno as an annotation and fills props. It runs on the thread of the
+		/// GUI form when one is set.
+		/// </summary>
+		public object CreateVideoAnnotation(NCommon.CAnnotationPlay anno, uint props)
+		{
+			object ret;
+			if (iGuiForm != null)
+				ret = iGuiForm.Invoke(new CreateVideoAnnotationDelegate(CreateVideoAnnotationHandler), anno, props);
+			else
+				ret = CreateVideoAnnotationHandler(anno, props);
+			GC.KeepAlive(this);
+			return ret;
+		}
+
+		// the configured correction of a video's length in ms, read from the host once
+		private int ReadVideoPeriodFixValue()
+		{
+			if (!fixVideoPeriodRead)
+			{
+				fixVideoPeriodMs = iPlayerApi.GetProperty<int>(NCommon.TProperty.fixVideoPeriodMs);
+				fixVideoPeriodRead = true;
+			}
+			return fixVideoPeriodMs;
+		}
+	}
+}
