@@ -30,12 +30,9 @@ namespace NExample
 			Console.WriteLine(aLine);
 		}
 
-		private string Show(Dictionary<NCommon.TProperty, object> aProps)
+		private string Show(NCommon.TProperty aProperty, object aValue)
 		{
-			string text = "";
-			foreach (KeyValuePair<NCommon.TProperty, object> pair in aProps)
-				text += " " + pair.Key + "=" + (pair.Key == NCommon.TProperty.errorint ? (NCommon.TError)(long)pair.Value : pair.Value);
-			return text;
+			return " " + aProperty + "=" + (aProperty == NCommon.TProperty.errorint ? (NCommon.TError)(long)aValue : aValue);
 		}
 
 		public uint GetPropertyContainer()
@@ -48,7 +45,7 @@ namespace NExample
 		public void SetProperty(NCommon.TProperty aProperty, object aValue)
 		{
 			SetProperty(aProperty, aValue, 0);
-			Say("SetProperty" + Show(new Dictionary<NCommon.TProperty, object> { { aProperty, aValue } }));
+			Say("SetProperty" + Show(aProperty, aValue));
 		}
 
 		public void SetProperty(NCommon.TProperty aProperty, object aValue, uint aContainer)
@@ -66,7 +63,10 @@ namespace NExample
 
 		public void EventCall(NCommon.TEventCall aEvent, uint aContainer)
 		{
-			Say("EventCall " + aEvent + Show(iProps[aContainer]));
+			string text = "EventCall " + aEvent;
+			foreach (KeyValuePair<NCommon.TProperty, object> pair in iProps[aContainer])
+				text += Show(pair.Key, pair.Value);
+			Say(text);
 		}
 
 		public void AsyncEventCallback(NCommon.TEventCallback aCallback)
