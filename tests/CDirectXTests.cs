@@ -27,6 +27,14 @@ namespace NTests
 			return file;
 		}
 
+		private static string TextFile(string aName, string aText)
+		{
+			string file = Path.Combine(iDir, aName);
+			Directory.CreateDirectory(iDir);
+			File.WriteAllText(file, aText);
+			return file;
+		}
+
 		private static string Avi(int aHz, int aSeconds)
 		{
 			return Media(aHz + "-" + aSeconds + ".avi", "-f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine=frequency=" + aHz + " -t " + aSeconds + " -c:a pcm_s16le");
@@ -92,9 +100,7 @@ namespace NTests
 		public void PlaysRtpClipAndClosesOnlyItsStream()
 		{
 			CHost host = NewHost();
-			string sdp = Path.Combine(iDir, "clip.sdp");
-			Directory.CreateDirectory(iDir);
-			File.WriteAllText(sdp, "v=0\r\nc=IN IP4 127.0.0.1/127\r\nm=audio 5002 RTP/AVP 0\r\nm=video 5004 RTP/AVP 96\r\n");
+			string sdp = TextFile("clip.sdp", "v=0\r\nc=IN IP4 127.0.0.1/127\r\nm=audio 5002 RTP/AVP 0\r\nm=video 5004 RTP/AVP 96\r\n");
 			host.Run("video " + Wav(880) + " program 0");
 			host.Run("rtp file://" + sdp + " program 0");
 			VideoBox box = (VideoBox)((NCommon.CAnnotationPlay)Annotations(host)[1]).iForm;
@@ -108,9 +114,7 @@ namespace NTests
 		public void ReportsClipsThatCannotBeOpened()
 		{
 			CHost host = NewHost();
-			string text = Path.Combine(iDir, "clip.txt");
-			Directory.CreateDirectory(iDir);
-			File.WriteAllText(text, "no media");
+			string text = TextFile("clip.txt", "no media");
 			Assert.Equal(NCommon.TError.generic_ff_codecerror, host.Run("video " + text + " program 0"));
 			Assert.Equal(NCommon.TError.quicktime_open_failed, host.Run("qt " + iDir + "/missing.mov program 0"));
 			Assert.Equal(new[] {
