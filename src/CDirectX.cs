@@ -102,6 +102,19 @@ namespace NDirectX
 		/// </summary>
 		private void ef()
 		{
+			if( annotations != null)
+			{
+				foreach (NCommon.CAnnotationPlay tmp in annotations)
+				{
+					if (tmp.iVideo != null)
+						tmp.iVideo.Dispose();
+					if (tmp.iQtMedia != null)
+						tmp.iQtMedia.Dispose();
+				}
+			}
+			if( iDvdForm != null)
+				iDvdForm.Dispose();
+			mut.Close();
 			iPlayerApi = null;
 			annotations = null;
 		}
@@ -236,6 +249,7 @@ namespace NDirectX
 							anno.iVideo.Dispose();
 						}
 						anno.iVideo= null;
+						tempform.Dispose();
 						uint props1 = iPlayerApi.GetPropertyContainer();
 						iPlayerApi.SetProperty(NCommon.TProperty.annotationId, (long)anno.iId, props1);
 						iPlayerApi.EventCall(NCommon.TEventCall.stream_closed, props1);
@@ -294,6 +308,9 @@ namespace NDirectX
 							anno.iQtMedia.Dispose();
 						}
 						anno.iQtMedia = null;
+						tempform2.Dispose();
+						anno.iForm = null;
+						anno.iOwner = null;
 
 						uint props1 = iPlayerApi.GetPropertyContainer();
 						iPlayerApi.SetProperty(NCommon.TProperty.annotationId, (long)anno.iId, props1);
@@ -956,8 +973,8 @@ namespace NDirectX
 
 		protected virtual void Dispose(bool disposing)
 		{
-			// Only the references are cleared. The DVD form, the mutex and the video objects of
-			// the annotations are not released here.
+			// The video and QuickTime objects of the annotations, the DVD form and the mutex are
+			// released, then the references are cleared.
 			if( disposing ) { ef(); }
 		}
 
