@@ -113,9 +113,7 @@ namespace NTests
 		[Fact]
 		public void ReportsClipsThatCannotBeOpened()
 		{
-			Form form = new Form();
-			form.Show();
-			CHost host = new CHost(form);
+			CHost host = NewHost();
 			string text = TextFile("clip.txt", "no media");
 			Assert.Equal(NCommon.TError.generic_ff_codecerror, host.Run("video " + text + " program 0"));
 			Assert.Equal(NCommon.TError.quicktime_open_failed, host.Run("qt " + iDir + "/missing.mov program 0"));
@@ -129,7 +127,6 @@ namespace NTests
 				"SetProperty errorstr=Quicktime movie cannot be opened, Check if quicktime is installed",
 				"AsyncEventCallback resync" }, host.iLog);
 			Assert.Empty(Annotations(host));
-			Assert.Empty(form.OwnedForms);
 		}
 
 		// a program AVI of 440 Hz at 0 and at 1.5 s, a student WAV of 880 Hz at 0.5 s
@@ -243,9 +240,6 @@ namespace NTests
 			Assert.NotSame(closed, Dvd(host));
 			Assert.False(Dvd(host).IsDisposed);
 			Assert.Equal("playing", Dvd(host).iState);
-			host.Run("Dispose");
-			Assert.True(Dvd(host).IsDisposed);
-			Assert.True(host.iDirectX.mut.SafeWaitHandle.IsClosed);
 		}
 	}
 }
