@@ -100,7 +100,7 @@ namespace NDirectX
 		/// <summary>
 		/// Clean up any resources being used.
 		/// </summary>
-		private void ef()
+		private void ReleaseResources()
 		{
 			if( annotations != null)
 			{
@@ -975,7 +975,7 @@ namespace NDirectX
 		{
 			// The video and QuickTime objects of the annotations, the DVD form and the mutex are
 			// released, then the references are cleared.
-			if( disposing ) { ef(); }
+			if( disposing ) { ReleaseResources(); }
 		}
 
 		public void Dispose()
