@@ -15,7 +15,6 @@ namespace NDirectX
 				ret = iGuiForm.Invoke(new CreateVideoAnnotationDelegate(CreateVideoAnnotationHandler), anno, props);
 			else
 				ret = CreateVideoAnnotationHandler(anno, props);
-			GC.KeepAlive(this);
 			return ret;
 		}
 

@@ -61,7 +61,6 @@ namespace NDirectX
 		/// </summary>
 		public void dvd_key (KeyEventArgs e) {
 			iDvdForm.dvd_key(e);
-			GC.KeepAlive(this);
 		}
 
 		// needed to close buffered streams
@@ -78,7 +77,6 @@ namespace NDirectX
 					}
 				}
 			}}
-			GC.KeepAlive(this);
 		}
 
 
@@ -153,20 +151,17 @@ namespace NDirectX
 				tmppath = Environment.GetEnvironmentVariable("TMP");
 				if (tmppath == null) 
 				{
-					GC.KeepAlive(this);
 					return infile;
 				} 
 				else 
 				{
 					temppath = tmppath + "\\" + outfile;
-					GC.KeepAlive(this);
 					return temppath;
 				}
             }
             else 
 			{
 				temppath = tmppath + "\\" + outfile;
-				GC.KeepAlive(this);
 				return temppath;
 			}
 		}
@@ -184,7 +179,6 @@ namespace NDirectX
 					lAnno = lpAnno;
 					listAnno.Add(lAnno);
 				}
-				GC.KeepAlive(this);
 				return listAnno;
 			}}
 		}
@@ -200,7 +194,6 @@ namespace NDirectX
 			VideoBox vb = null;
 			vb = new VideoBox();
 			vb.CreateControl();
-			GC.KeepAlive(this);
 			return vb;
 		}
 		/// <summary>
@@ -384,7 +377,6 @@ namespace NDirectX
 				iPlayerApi.AsyncEventCallback(
 					NCommon.TEventCallback.resync);
             }
-			GC.KeepAlive(this);
 			return NCommon.TError.none;
 		}
 
@@ -430,7 +422,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		public void BothAsMp3()
@@ -465,7 +456,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		public void BothAsWma()
@@ -500,7 +490,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		/// <summary>
@@ -536,7 +525,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		public void SaveAsMp3()
@@ -571,7 +559,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		public void SaveAsWma()
@@ -605,7 +592,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		public void SaveStudentAsWav()
@@ -641,7 +627,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		public void SaveStudentAsMp3()
@@ -675,7 +660,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		public void SaveStudentAsWma()
@@ -709,7 +693,6 @@ namespace NDirectX
 				CleanUpTempFolder(tempPath+"\\"+"PridelioTmp"+Convert.ToString(Process.GetCurrentProcess().Id));
 			}
 			iPlayerApi.DirectXReady(retVal, NCommon.TEventCall._ProgramWavReady);
-			GC.KeepAlive(this);
 		}
 
 		public void StartDvdPlayer()
@@ -717,7 +700,6 @@ namespace NDirectX
             iDvdForm = new CDvd();
 			iDvdForm.Show();
 			iPlayerApi.DirectXReady(NCommon.TError.none, NCommon.TEventCall._dvdstarted);
-			GC.KeepAlive(this);
 		}
 
 		/// <summary>
@@ -756,7 +738,6 @@ namespace NDirectX
                 iPlayerApi.SetProperty(NCommon.TProperty.errorint,  (long)ret);
 				iPlayerApi.AsyncEventCallback(NCommon.TEventCallback.resync);
             }
-			GC.KeepAlive(this);
 		}
 
 		/// <summary>
@@ -780,7 +761,6 @@ namespace NDirectX
 				iDvdForm.stop();
 			}
 			iPlayerApi.AsyncEventCallback(NCommon.TEventCallback.invalidate);
-			GC.KeepAlive(this);
 		}
 
 		public void PauseDvd()
@@ -800,7 +780,6 @@ namespace NDirectX
 				iDvdForm.pause();
 			}
 			iPlayerApi.AsyncEventCallback(NCommon.TEventCallback.pause);
-			GC.KeepAlive(this);
 		}
 
 		public void FwDvd()
@@ -819,7 +798,6 @@ namespace NDirectX
 				iDvdForm.Show();
 				iDvdForm.fw();
 			}
-			GC.KeepAlive(this);
 		}
 
 		public void NextChDvd()
@@ -838,7 +816,6 @@ namespace NDirectX
 				iDvdForm.Show();
 				iDvdForm.nextChapter();
 			}
-			GC.KeepAlive(this);
 		}
 
 		public void PrevChDvd()
@@ -857,7 +834,6 @@ namespace NDirectX
 				iDvdForm.Show();
 				iDvdForm.prevChapter();
 			}
-			GC.KeepAlive(this);
 		}
 
 		public void RootMenuDvd()
@@ -876,7 +852,6 @@ namespace NDirectX
 				iDvdForm.Show();
 				iDvdForm.rootmenu();
 			}
-			GC.KeepAlive(this);
 		}
 
 		public void TitleMenuDvd()
@@ -895,7 +870,6 @@ namespace NDirectX
 				iDvdForm.Show();
 				iDvdForm.titlemenu();
 			}
-			GC.KeepAlive(this);
 		}
 
 	
@@ -917,7 +891,6 @@ namespace NDirectX
 				iDvdForm.close();
 			}
 			iPlayerApi.AsyncEventCallback(NCommon.TEventCallback.invalidate);
-			GC.KeepAlive(this);
 		}
 
 		public void FullScreenDvd()
@@ -936,8 +909,6 @@ namespace NDirectX
 				iDvdForm.Show();
 				iDvdForm.fullscreen();
 			}
-
-			GC.KeepAlive(this);
 		}
 		// helper program
 
@@ -946,7 +917,6 @@ namespace NDirectX
 			// and 300.
 			Module1.TryDeleteFile(aProg, 1, 300);
 			Module1.TryDeleteFile(aStud, 1, 300);
-			GC.KeepAlive(this);
 		}
 		private void CleanUpTempFolder(string path )
 		{
@@ -964,7 +934,6 @@ namespace NDirectX
 				System.Diagnostics.Debug.WriteLine(caughtex.Message);
 				System.Diagnostics.Debug.WriteLine("Error: NDirectX::CDirectX::CleanUpTempFolder");
 			}
-			GC.KeepAlive(this);
 		}
 
 
@@ -982,7 +951,6 @@ namespace NDirectX
 		{
 			Dispose( true );
 			GC.SuppressFinalize(this);
-			GC.KeepAlive(this);
 		}
 	}
 }
