@@ -388,7 +388,6 @@ namespace NDirectX
 		/// </summary>
 		public void BothAsWav()
 		{ 
-			bool success = true;
 			string tempPath = null;
 			NCommon.TError retVal;
 
@@ -409,7 +408,7 @@ namespace NDirectX
 				tempPath = Path.GetTempPath();
 				// Path.GetTempPath ends with a backslash. It is removed so that the names below
 				// can be joined with exactly one separator.
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -426,7 +425,6 @@ namespace NDirectX
 
 		public void BothAsMp3()
 		{ 
-			bool success = true;
 			string tempPath = null;
 			NCommon.TError retVal;
 
@@ -445,7 +443,7 @@ namespace NDirectX
 			if(NCommon.TError.none == retVal) 
 			{
 				tempPath = Path.GetTempPath();
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -460,7 +458,6 @@ namespace NDirectX
 
 		public void BothAsWma()
 		{ 
-			bool success = true;
 			string tempPath = null;
 			NCommon.TError retVal;
 
@@ -479,7 +476,7 @@ namespace NDirectX
 			if(NCommon.TError.none == retVal) 
 			{
 				tempPath = Path.GetTempPath();
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -498,7 +495,6 @@ namespace NDirectX
 		/// </summary>
 		public void SaveAsWav()
 		{
-			bool success = true;
 			string tempPath = null;
 			NCommon.TError retVal;
 			string waveConvertedFile = null;
@@ -514,7 +510,7 @@ namespace NDirectX
 			if(NCommon.TError.none == retVal) 
 			{
 				tempPath = Path.GetTempPath();
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -529,7 +525,6 @@ namespace NDirectX
 
 		public void SaveAsMp3()
 		{
-			bool success = true;
 			string tempPath = null;
 			NCommon.TError retVal;
 
@@ -548,7 +543,7 @@ namespace NDirectX
 			if(NCommon.TError.none == retVal) 
 			{
 				tempPath = Path.GetTempPath();
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -563,7 +558,6 @@ namespace NDirectX
 
 		public void SaveAsWma()
 		{ 
-			bool success = true;
 			string tempPath = null;
 			NCommon.TError retVal;
 			retVal = ConvertProgramTrackToWma(iProfile);
@@ -581,7 +575,7 @@ namespace NDirectX
 			if(NCommon.TError.none == retVal) 
 			{
 				tempPath = Path.GetTempPath();
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -596,7 +590,6 @@ namespace NDirectX
 
 		public void SaveStudentAsWav()
 		{
-			bool success = true;
 			string tempPath = null;
 			NCommon.TError retVal;
 			string waveConvertedFile = null;
@@ -616,7 +609,7 @@ namespace NDirectX
 			if(NCommon.TError.none == retVal) 
 			{
 				tempPath = Path.GetTempPath();
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -630,7 +623,7 @@ namespace NDirectX
 		}
 
 		public void SaveStudentAsMp3()
-		{ bool success = true;
+		{
 			string tempPath = null;
 			NCommon.TError retVal;
 
@@ -649,7 +642,7 @@ namespace NDirectX
 			if(NCommon.TError.none == retVal) 
 			{
 				tempPath = Path.GetTempPath();
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -664,7 +657,6 @@ namespace NDirectX
 
 		public void SaveStudentAsWma()
 		{ 
-			bool success = true;
 			string tempPath = null;
 			NCommon.TError retVal;
 			retVal = ConvertStudentTrackToWma(iProfile);
@@ -682,7 +674,7 @@ namespace NDirectX
 			if(NCommon.TError.none == retVal) 
 			{
 				tempPath = Path.GetTempPath();
-				if(tempPath.EndsWith("\\")==success)
+				if(tempPath.EndsWith("\\"))
 				{
 					tempPath = tempPath.Remove(tempPath.Length-1, 1);
 				}
@@ -709,11 +701,10 @@ namespace NDirectX
 		/// </summary>
 		public void PlayDvd()
 		{
-			bool forma = true;
 			NCommon.TError ret = NCommon.TError.none;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					ret = iDvdForm.Play();
 				}
@@ -746,10 +737,9 @@ namespace NDirectX
 		/// </summary>
 		public void StopDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.stop();
 				}
@@ -765,10 +755,9 @@ namespace NDirectX
 
 		public void PauseDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.pause();
 				}
@@ -784,10 +773,9 @@ namespace NDirectX
 
 		public void FwDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.fw();
 				}
@@ -802,10 +790,9 @@ namespace NDirectX
 
 		public void NextChDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.nextChapter();
 				}
@@ -820,10 +807,9 @@ namespace NDirectX
 
 		public void PrevChDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.prevChapter();
 				}
@@ -838,10 +824,9 @@ namespace NDirectX
 
 		public void RootMenuDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.rootmenu();
 				}
@@ -856,10 +841,9 @@ namespace NDirectX
 
 		public void TitleMenuDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.titlemenu();
 				}
@@ -876,10 +860,9 @@ namespace NDirectX
 
 		public void CloseDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.close();
 				}
@@ -895,10 +878,9 @@ namespace NDirectX
 
 		public void FullScreenDvd()
 		{
-			bool forma = true;
 			if( iDvdForm !=null)
 			{
-				if(iDvdForm.IsDisposed != forma)
+				if(!iDvdForm.IsDisposed)
 				{
 					iDvdForm.fullscreen();
 				}
