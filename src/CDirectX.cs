@@ -206,9 +206,6 @@ namespace NDirectX
 		{
 			VideoBox tempform = null, tempform2 = null;
 			VideoBox vb = null;
-			Exception caughtex1 = null, caughtex2 = null;
-			COMException caughtcomex = null;
-			NotSupportedException caughtnotsup = null;
 			string rtpvidurl = null;
 			string[] optionsVLC;
 			string stream_url = null;
@@ -234,10 +231,9 @@ namespace NDirectX
 						anno.iForm = tempform;
 						anno.iOwner = tempform;
                     }
-                    catch (COMException di) {
+                    catch (COMException) {
 						// On a codec failure the host gets stream_closed for this id before the
 						// error properties are set, and the annotation is never added to the list.
-						caughtex1 = di;
 						if (anno.iVideo != null) {
 							anno.iVideo.Dispose();
 						}
@@ -345,35 +341,32 @@ namespace NDirectX
 				iPlayerApi.EventCall(NCommon.TEventCall.annotationCreated, props);
             }
             catch (COMException e) {
-				caughtcomex =e;
                 iPlayerApi.SetProperty(
 					NCommon.TProperty.errorint, 
 					(long)NCommon.TError.dx_comexception);
 				iPlayerApi.SetProperty(
 					NCommon.TProperty.errorstr, 
-					caughtcomex.Message);
+					e.Message);
 				iPlayerApi.AsyncEventCallback(
 					NCommon.TEventCallback.resync);
             }
             catch (NotSupportedException e) {
-				caughtnotsup =e;
                 iPlayerApi.SetProperty(
 					NCommon.TProperty.errorint, 
 					(long)NCommon.TError.create_video_annotation_exception);
 				iPlayerApi.SetProperty(
 					NCommon.TProperty.errorstr, 
-					caughtnotsup.Message);
+					e.Message);
 				iPlayerApi.AsyncEventCallback(
 					NCommon.TEventCallback.resync);
             }
             catch (System.Exception e) {
-				caughtex2 =e;
                 iPlayerApi.SetProperty(
 					NCommon.TProperty.errorint, 
 					(long)NCommon.TError.create_video_exception);
 				iPlayerApi.SetProperty(
 					NCommon.TProperty.errorstr, 
-					caughtex2.Message);
+					e.Message);
 				iPlayerApi.AsyncEventCallback(
 					NCommon.TEventCallback.resync);
             }
@@ -905,15 +898,13 @@ namespace NDirectX
 
 			// the sad part is that there can be alien recordings inside the folder:
 			// in this case we fail to remove the folder.
-			IOException caughtex = null;
 			try
 			{
 				Directory.Delete(path, true);
 			}
 			catch (IOException ei)
 			{
-				caughtex = ei;
-				System.Diagnostics.Debug.WriteLine(caughtex.Message);
+				System.Diagnostics.Debug.WriteLine(ei.Message);
 				System.Diagnostics.Debug.WriteLine("Error: NDirectX::CDirectX::CleanUpTempFolder");
 			}
 		}
