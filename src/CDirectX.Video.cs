@@ -1,5 +1,3 @@
-using System;
-
 namespace NDirectX
 {
 	public partial class CDirectX
@@ -10,12 +8,9 @@ namespace NDirectX
 		/// </summary>
 		public object CreateVideoAnnotation(NCommon.CAnnotationPlay anno, uint props)
 		{
-			object ret;
 			if (iGuiForm != null)
-				ret = iGuiForm.Invoke(new CreateVideoAnnotationDelegate(CreateVideoAnnotationHandler), anno, props);
-			else
-				ret = CreateVideoAnnotationHandler(anno, props);
-			return ret;
+				return iGuiForm.Invoke(new CreateVideoAnnotationDelegate(CreateVideoAnnotationHandler), anno, props);
+			return CreateVideoAnnotationHandler(anno, props);
 		}
 
 		// the configured correction of a video's length in ms, read from the host once
